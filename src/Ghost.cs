@@ -18,7 +18,7 @@ public class Ghost : Entity {
     Vector2 lastScale = new Vector2(1, 1);
     static Color UsedHairColor = new(68, 174, 246);
     public List<byte> Recording = [];
-    public byte[] Replay;
+    public byte[] Replay = [];
     int i;
     public Vector2 lastPosition;
     Vector2 lastSpeed;
@@ -80,6 +80,35 @@ public class Ghost : Entity {
         lastSpeed = speed;
         lastScale = scale;
         lastAnimation = animation;
+    }
+
+    /// <summary>
+    /// Plays the next recorded frame of Replay, the inverse of RecordFrame; past its end the ghost
+    /// stays where it is.
+    /// </summary>
+    public void PlayFrame() {
+        if (i >= Replay.Length)
+            return;
+        int header = Replay[i++];
+        int accX = (header >> 6) & 3, accY = (header >> 4) & 3;
+        speed.X += accX == 0 ? Replay[i++] - 128 : accX - 2;
+        speed.Y += accY == 0 ? Replay[i++] - 128 : accY - 2;
+        Position += speed;
+
+        int hairColor = (header >> 2) & 3;
+        Hair.Color = hairColor == 0 ? UsedHairColor : hairColor == 1 ? Player.NormalHairColor : hairColor == 2 ? Color.White
+            : new Color(Replay[i++], Replay[i++], Replay[i++]);
+        if ((header & 0x02) == 0x02) {
+            string animation = "";
+            while (Replay[i] != 0)
+                animation += (char) Replay[i++];
+            i++;
+            Sprite.Play(animation);
+        }
+        if ((header & 0x01) == 0x01) {
+            Sprite.Scale = new Vector2(Replay[i] / 64f - 2, Replay[i + 1] / 64f - 2);
+            i += 2;
+        }
     }
 
     public override void Update() {

@@ -645,6 +645,13 @@ namespace Celeste.Mod.Zallerix {
             return orig(player);
         }
 
+        private static void OnUpdateSprite(On.Celeste.Player.orig_UpdateSprite orig, Player player) {
+            // HookedUpdate never turns the player, so while hooked it faces the way it moves.
+            if (Enabled() && player.StateMachine.State == StHooked && player.Speed.X != 0f)
+                player.Facing = (Facings)Math.Sign(player.Speed.X);
+            orig(player);
+        }
+
         #endregion
 
         public Hook(Player player) : base(player.Position) {
