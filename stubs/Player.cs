@@ -61,9 +61,7 @@ public class Player : Actor
         dashAttackTimer -= Engine.DeltaTime;
         dashCooldownTimer -= Engine.DeltaTime;
         dashRefillCooldownTimer -= Engine.DeltaTime;
-        base.Update();
-        MoveH(Speed.X * Engine.DeltaTime, _ => Speed.X = 0f);
-        MoveV(Speed.Y * Engine.DeltaTime, _ => Speed.Y = 0f);
+        // The ground is checked before the state's update, so a player standing still gets no gravity.
         onGround = Speed.Y >= 0f && (CollideCheck<Solid>(Position + Vector2.UnitY) || CollideFirstOutside<JumpThru>(Position + Vector2.UnitY) != null);
         if (onGround)
         {
@@ -71,6 +69,9 @@ public class Player : Actor
             if (dashRefillCooldownTimer <= 0f)
                 RefillDash();
         }
+        base.Update();
+        MoveH(Speed.X * Engine.DeltaTime, _ => Speed.X = 0f);
+        MoveV(Speed.Y * Engine.DeltaTime, _ => Speed.Y = 0f);
         UpdateSprite();
     }
 

@@ -4,6 +4,7 @@ using System.Linq;
 using Celeste;
 using Celeste.Mod.Zallerix;
 using Microsoft.Xna.Framework;
+using Monocle;
 using Xunit;
 
 namespace Zallerix.Tests;
@@ -58,10 +59,31 @@ public class TimerFlagTests : Game
         Assert.Equal(time, Main.SaveData.PBs[Sid]);
 
         Restart();
+        Frames(1);
         Player.X += 8f;
         Input.MoveX.Value = 1;
         Frames(60);
         Assert.True(Flag.locked && !Flag.done && Flag.time == 0);
+    }
+
+    [Fact]
+    public void TheClockStartsOnTheFirstMoveDashOrGrabPressAndNotBefore()
+    {
+        LoadTimedRoom();
+        foreach (VirtualButton button in new[] { null, Input.Dash, Input.Grab })
+        {
+            Frames(20);
+            Assert.False(Flag.started || Flag.time != 0);
+            if (button is null)
+                Input.MoveX.Value = 1;
+            else
+                button.Check = true;
+            Frames(1);
+            Assert.True(Flag.started && Flag.time == 17);
+            Input.MoveX.Value = 0;
+            button?.Check = false;
+            Restart();
+        }
     }
 
     [Fact]
