@@ -88,6 +88,9 @@ public class TimerFlag : SummitCheckpoint
             return orig(player, direction, evenIfInvincible, registerInStats);
         
         Level level = player.SceneAs<Level>();
+        if (player.Dead)
+            return null;
+        player.Dead = true;
 
         // This copies only the visible and audible parts of a death, then waits for the end of the
         // frame before reloading, so the rest of the frame's updates finish on the old scene.
@@ -204,9 +207,11 @@ public class TimerFlag : SummitCheckpoint
         done = true;
 
         // The final frame is refined to the millisecond: the player is stepped back along its
-        // speed in 17 parts, and one ms is taken off for each step that still overlaps the flag.
+        // speed in 17 parts, and one ms is taken off for each step that still overlaps the flag;
+        // then it is put back where it was.
         // Backing out after one step gives 16 ms.
         Vector2 moveBy = -player.Speed * Engine.DeltaTime / 17f;
+        Vector2 position = player.Position, remainder = player.movementCounter;
         time += 17;
         for (int i = 1; i <= 17; i++)
         {
@@ -216,6 +221,8 @@ public class TimerFlag : SummitCheckpoint
                 break;
             time--;
         }
+        player.Position = position;
+        player.movementCounter = remainder;
 
         Level level = SceneAs<Level>();
         string sid = level.Session.Area.GetSID() + "!" + level.Session.Level;
