@@ -233,7 +233,7 @@ namespace Celeste.Mod.Zallerix {
                 if (lastSpeed.X == 0 && player.CollideCheck<Solid>(player.Position + Vector2.UnitX * Math.Sign(player.Speed.X))) {
                     // Pressed into a wall from standstill: register a wall slide on that side and
                     // stop horizontal motion, or keep one pixel per frame of push while dashing.
-                    player.wallSlideDir = (int)player.Facing + Math.Sign(player.Speed.X);
+                    player.wallSlideDir = Math.Sign(player.Speed.X);
                     player.Speed.X = dashing ? Math.Sign(player.Speed.X) / Engine.DeltaTime : 0;
                     player.Speed.Y = Calc.Approach(player.Speed.Y, 0, 60f * Engine.DeltaTime);
                 }
@@ -851,8 +851,8 @@ namespace Celeste.Mod.Zallerix {
             // The rope sags midway by slack plus 3 pixels, and never bends upward. The black
             // outline is drawn offset one pixel right and down.
             SimpleCurve outline = new SimpleCurve(this.Position, End, (this.Position + End) / 2 + Vector2.UnitY * Math.Max(Slack + 3, 0));
-            outline = AddCurve(outline, Vector2.UnitX);
-            AddCurve(outline, Vector2.UnitY).Render(Color.Black, (int)(Length / 2));
+            SimpleCurve shifted = AddCurve(outline, Vector2.UnitX);
+            AddCurve(shifted, Vector2.UnitY).Render(Color.Black, (int)(Length / 2));
             Vector2 lastPoint = this.Position;
             // Rope segments are 2 px long. Every third one is light, at i = 2, 8, 14 and so on.
             for (int i = 2; i <= Length; i += 2) {
