@@ -1,12 +1,8 @@
-using Celeste.Mod;
 using Celeste.Mod.Entities;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Monocle;
 using System.Collections;
-using System.Collections.Generic;
-using IL = Mono.Cecil.Cil;
-using MC = MonoMod.Cil;
 
 namespace Celeste.Mod.Zallerix;
 

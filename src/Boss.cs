@@ -1,9 +1,4 @@
-using Celeste.Mod;
-using Celeste.Mod.Entities;
-using Microsoft.Xna.Framework;
 using Monocle;
-using IL = Mono.Cecil.Cil;
-using MC = MonoMod.Cil;
 
 namespace Celeste.Mod.Zallerix;
 

@@ -2,7 +2,6 @@ using Microsoft.Xna.Framework;
 using Monocle;
 using System;
 using System.Collections.Generic;
-using static Celeste.Player;
 
 namespace Celeste.Mod.Zallerix;
 

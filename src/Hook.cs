@@ -2,7 +2,6 @@ using Microsoft.Xna.Framework;
 using Monocle;
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace Celeste.Mod.Zallerix {
     [Tracked(false)]

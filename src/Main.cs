@@ -1,5 +1,4 @@
 using System;
-using MonoMod;
 
 namespace Celeste.Mod.Zallerix;
 
