@@ -19,16 +19,13 @@ public class GrimSession : EverestModuleSession
 
 public class GrimSaveData : EverestModuleSaveData
 {
-    public Dictionary<string, int> PBs = new() {};
+    public Dictionary<string, int> PBs = new();
 
     /// <summary>
     /// Both dictionaries are keyed by area SID, then "!", then room name; PBs holds milliseconds
     /// and PBGhosts the Base64 of that run's recording.
     /// </summary>
-    public Dictionary<string, string> PBGhosts = 
-
-
-    new() {};
+    public Dictionary<string, string> PBGhosts = new();
 }
 
 /// <summary>

@@ -76,8 +76,8 @@ namespace Celeste.Mod.Zallerix {
                 player.Ducking = player.Ducking
                     ? player.onGround || !player.CanUnDuck
                     : player.demoDashed || (int)Input.MoveY == 1;
-                player.DashDir = new Vector2((float)(player.moveX != 0 ? player.moveX : (int)player.Facing), 0.0f);
-                if ((double)Engine.TimeRate > 0.25)
+                player.DashDir = new Vector2(player.moveX != 0 ? player.moveX : (int)player.Facing, 0.0f);
+                if (Engine.TimeRate > 0.25)
                     Celeste.Freeze(0.05f);
                 Input.Rumble(RumbleStrength.Medium, RumbleLength.Medium);
                 SlashFx.Burst(player.Center, player.DashDir.Angle());
@@ -120,7 +120,7 @@ namespace Celeste.Mod.Zallerix {
                 // before the dash adjustment below changes X.
                 Vector2 gravity = new Vector2(480f * player.moveX, 720f);
                 Vector2 longShot = hook.Position + gravity.SafeNormalize(hook.Length) - hook.End;
-                if (dashing) gravity.X += 480f * ((player.moveX == 0) ? (float)(int)player.Facing : (float)player.moveX);
+                if (dashing) gravity.X += 480f * ((player.moveX == 0) ? (int)player.Facing : player.moveX);
                 else gravity.X -= player.Speed.X;
                 // With the hook above the player and little vertical speed, gravity is lighter,
                 // near the bottom of a swing.
@@ -167,7 +167,7 @@ namespace Celeste.Mod.Zallerix {
                         // direction, ease off at only 300 so momentum carries.
                         float shouldSpeedX = player.Ducking ? 0f : Player.MaxRun * mult;
                         float accel = ((player.Speed.X * player.moveX) > shouldSpeedX) ? 300f : 900f;
-                        player.Speed.X = Calc.Approach(player.Speed.X, shouldSpeedX * (float)player.moveX, accel * Engine.DeltaTime);
+                        player.Speed.X = Calc.Approach(player.Speed.X, shouldSpeedX * player.moveX, accel * Engine.DeltaTime);
                     }
                 } else {
                     // Gravity is applied only in the air. On the ground the running code above
@@ -537,7 +537,7 @@ namespace Celeste.Mod.Zallerix {
                 Audio.Play("event:/Tordemex/hookshoot", hook.Position);
                 hook.State = Hook.StFlying;
                 hook.Position = player.Position + Offset;
-                hook.Direction = new Vector2((float)(int)player.Facing, -1);
+                hook.Direction = new Vector2((int)player.Facing, -1);
                 Vector2 dashSpeed = player.Speed;
                 // A zero DashDir during a dash means the direction is not set yet, so the speed is
                 // rebuilt from the aim. Axes blocked by an adjacent solid are dropped.
@@ -690,13 +690,12 @@ namespace Celeste.Mod.Zallerix {
             // keep these in tandem
             if (this.SpeedReserve * Player.Speed.X < 0) this.SpeedReserve = 0;
 
-            Vector2 end = End;
             // Unless fixed, distances are checked against where the player will be after this
             // frame.
             Vector2 position = this.ExactPosition + (State == Hook.StFixed ? Vector2.Zero : Player.Speed * Engine.DeltaTime);
 
             //if player is too far away, end hook
-            if (State != Hook.StDefault && Length - (position - end).Length() < -16f) {
+            if (State != Hook.StDefault && Length - (position - End).Length() < -16f) {
                 EndGrapple(Hook.StDefault);
             }
 

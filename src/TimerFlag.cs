@@ -113,7 +113,7 @@ public class TimerFlag : SummitCheckpoint
     public TimerFlag(EntityData data, Vector2 offset) : base(data, offset)
     {
         Add(new PlayerCollider(OnPlayer));
-        ghost = new Ghost() {};
+        ghost = new Ghost();
         if (Main.Settings.GhostMode == GhostModes.Author)
             ghost.Replay = Convert.FromBase64String(data.String("authorGhost"));
         // Seconds become whole milliseconds, rounded to the nearest; 12.3456 becomes 12346.
@@ -160,7 +160,7 @@ public class TimerFlag : SummitCheckpoint
         // The timer starts on the first frame with any speed, a dash, or a grab press, which lets
         // a still start wait as long as needed.
         if (!started
-            &&         (player.Speed != Vector2.Zero
+            && (player.Speed != Vector2.Zero
             || player.StateMachine.State == Player.StDash
             || Input.Grab.Pressed))
         {
