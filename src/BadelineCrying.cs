@@ -34,8 +34,8 @@ public class BadelineCrying : NPC06_Badeline_Crying
 
   private IEnumerator Cutscene(Level level, Player player)
   {
-    // Player state 11 with the machine locked holds the player still for the whole cutscene.
-    player.StateMachine.State = 11;
+    // The dummy state with the machine locked holds the player still for the whole cutscene.
+    player.StateMachine.State = Player.StDummy;
     player.StateMachine.Locked = true;
     player.Facing = Facings.Right;
     yield return CalmDown();
@@ -64,7 +64,7 @@ public class BadelineCrying : NPC06_Badeline_Crying
     // Grapple unlock is stored in the mod session, alongside the level flag set above.
     Main.Session.EnableGrapple = true;
     player.StateMachine.Locked = false;
-    player.StateMachine.State = 0;
+    player.StateMachine.State = Player.StNormal;
   }
 
   private IEnumerator CalmDown()

@@ -739,7 +739,7 @@ namespace Celeste.Mod.Zallerix {
 
             if (State == Hook.StFixed) {
                 if (!Platform.Collidable) {
-                    Player.StateMachine.State = StDefault;
+                    Player.StateMachine.State = Player.StNormal;
                 }
                 if (Player.StateMachine.State == Player.StDreamDash) {
                     // During a dream dash, any stretch past the rope length is pulled back this
