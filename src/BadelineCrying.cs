@@ -25,11 +25,11 @@ public class BadelineCrying : NPC06_Badeline_Crying
     if (started)
       return;
     Level level = SceneAs<Level>();
-    Player entity = level.Tracker.GetEntity<Player>();
+    Player player = level.Tracker.GetEntity<Player>();
     // Triggers once the player comes within 32 pixels to the left of the NPC or is past it.
-    this.started = entity != null && entity.X > this.X - 32f;
+    this.started = player != null && player.X > this.X - 32f;
     if (this.started)
-      this.Add(new Coroutine(Cutscene(level, entity)));
+      this.Add(new Coroutine(Cutscene(level, player)));
   }
 
   private IEnumerator Cutscene(Level level, Player player)
@@ -115,21 +115,21 @@ public class BadelineCrying : NPC06_Badeline_Crying
     {
       // Centre of the 1920x1080 hires canvas.
       Vector2 position = new Vector2(960f, 540f);
-      float num1 = Ease.CubeOut(this.pictureFade);
-      float scale = 1f + (1f - num1) * 0.025f;
-      this.picture.DrawCentered(position, Color.White * num1, scale);
+      float fade = Ease.CubeOut(this.pictureFade);
+      float scale = 1f + (1f - fade) * 0.025f;
+      this.picture.DrawCentered(position, Color.White * fade, scale);
       if (this.pictureGlow > 0f)
       {
-        GFX.Portraits["hug-light2a"].DrawCentered(position, Color.White * num1 * this.pictureGlow, scale);
-        GFX.Portraits["hug-light2b"].DrawCentered(position, Color.White * num1 * this.pictureGlow, scale);
-        GFX.Portraits["hug-light2c"].DrawCentered(position, Color.White * num1 * this.pictureGlow, scale);
+        GFX.Portraits["hug-light2a"].DrawCentered(position, Color.White * fade * this.pictureGlow, scale);
+        GFX.Portraits["hug-light2b"].DrawCentered(position, Color.White * fade * this.pictureGlow, scale);
+        GFX.Portraits["hug-light2c"].DrawCentered(position, Color.White * fade * this.pictureGlow, scale);
         // Glow layers are drawn once normally, then again additively; the default batch is
         // restored afterwards for later HUD rendering.
         HiresRenderer.EndRender();
         HiresRenderer.BeginRender(BlendState.Additive);
-        GFX.Portraits["hug-light2a"].DrawCentered(position, Color.White * num1 * this.pictureGlow, scale);
-        GFX.Portraits["hug-light2b"].DrawCentered(position, Color.White * num1 * this.pictureGlow, scale);
-        GFX.Portraits["hug-light2c"].DrawCentered(position, Color.White * num1 * this.pictureGlow, scale);
+        GFX.Portraits["hug-light2a"].DrawCentered(position, Color.White * fade * this.pictureGlow, scale);
+        GFX.Portraits["hug-light2b"].DrawCentered(position, Color.White * fade * this.pictureGlow, scale);
+        GFX.Portraits["hug-light2c"].DrawCentered(position, Color.White * fade * this.pictureGlow, scale);
         HiresRenderer.EndRender();
         HiresRenderer.BeginRender();
       }

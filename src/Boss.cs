@@ -43,16 +43,16 @@ public class Boss
       if (time > Engine.DeltaTime)
         yield return null;
       boss.Sprite.Play("attack2Lock");
-      Player entity = boss.level.Tracker.GetEntity<Player>();
-      if (entity != null)
+      Player player = boss.level.Tracker.GetEntity<Player>();
+      if (player != null)
       {
-        FinalBossBeam beam = Engine.Pooler.Create<FinalBossBeam>().Init(boss, entity);
+        FinalBossBeam beam = Engine.Pooler.Create<FinalBossBeam>().Init(boss, player);
         // Shortened charge, follow and active times fit the beam inside one beat cycle.
         beam.chargeTimer = 0.9f;
         beam.followTimer = 0.45f;
         beam.activeTimer = 0.05f;
         // Aim is set at spawn so the beam starts pointed at the player instead of sweeping in.
-        beam.angle = Calc.Angle(boss.BeamOrigin, entity.Center);
+        beam.angle = Calc.Angle(boss.BeamOrigin, player.Center);
         boss.level.Add(beam);
       }
       // 0.85 seconds plus the one or two frames above comes to about one 0.8888889-second beat per
@@ -92,8 +92,8 @@ public class Boss
         Alarm.Set(boss, 0.25f, () =>
         {
           Audio.Play("event:/game/06_reflection/boss_spikes_burst");
-          foreach (CrystalStaticSpinner entity in boss.level.Tracker.GetEntities<CrystalStaticSpinner>())
-            entity.Destroy(true);
+          foreach (CrystalStaticSpinner spinner in boss.level.Tracker.GetEntities<CrystalStaticSpinner>())
+            spinner.Destroy(true);
         }, Alarm.AlarmMode.Oneshot);
         Audio.SetParameter(Audio.CurrentAmbienceEventInstance, "postboss", 1.0f);
         Audio.SetMusic("event:/Tordemex/FantasticDrift");

@@ -102,10 +102,10 @@ namespace Celeste.Mod.Zallerix {
                 // 0.5 = 110 per second, or 165 while dashing.
                 float pullClimbSpeed = (dashing ? 330f : 220f) * Math.Min(hook.Length / 16f, 1f);
                 hook.PullSpeed = Math.Max(hook.PullSpeed, pullClimbSpeed);
-                float climbSpeedThisFor = hook.PullSpeed * Engine.DeltaTime;
+                float climbThisFrame = hook.PullSpeed * Engine.DeltaTime;
                 // When the rope is overstretched (negative slack), it shortens by up to half a
                 // step extra so the length catches up with the real distance.
-                hook.Length -= climbSpeedThisFor + Calc.Clamp(hook.Slack, -climbSpeedThisFor / 2f, 0f);
+                hook.Length -= climbThisFrame + Calc.Clamp(hook.Slack, -climbThisFrame / 2f, 0f);
             }
             if (hook.PullSpeed != 0 && hook.Slack < 0) {
                 // Pull toward a point 3.5 pixels back along the attach direction, not the hook
@@ -199,8 +199,8 @@ namespace Celeste.Mod.Zallerix {
                         // Slow and grounded, the player slides along the floor to the point where
                         // the circle meets it: x = sqrt(L^2 - dy^2) on the side the player is
                         // already on.
-                        float y = (float)Math.Sqrt(hook.Length * hook.Length - delta.Y * delta.Y);
-                        player.Speed = new Vector2((y * Math.Sign(delta.X) - delta.X) / Engine.DeltaTime, 0);
+                        float x = (float)Math.Sqrt(hook.Length * hook.Length - delta.Y * delta.Y);
+                        player.Speed = new Vector2((x * Math.Sign(delta.X) - delta.X) / Engine.DeltaTime, 0);
                     } else {
                         // we will move in 3 steps:
 
@@ -465,9 +465,9 @@ namespace Celeste.Mod.Zallerix {
         private static bool OnSideBounce(On.Celeste.Player.orig_SideBounce orig, Player player, int dir, float fromX, float fromY) {
             bool wasLocked = player.StateMachine.Locked;
             player.StateMachine.Locked |= ShouldLock(player);
-            bool orr = orig(player, dir, fromX, fromY);
+            bool bounced = orig(player, dir, fromX, fromY);
             player.StateMachine.Locked = wasLocked;
-            return orr;
+            return bounced;
         }
 
         private static void OnRebound(On.Celeste.Player.orig_Rebound orig, Player player, int dir) {
@@ -744,9 +744,9 @@ namespace Celeste.Mod.Zallerix {
                 if (Player.StateMachine.State == Player.StDreamDash) {
                     // During a dream dash, any stretch past the rope length is pulled back this
                     // frame.
-                    Vector2 wink = Calc.SafeNormalize(Position - End, Math.Max(-Slack, 0f));
-                    Player.Speed += wink / Engine.DeltaTime;
-                    Player.NaiveMove(wink);
+                    Vector2 pullBack = Calc.SafeNormalize(Position - End, Math.Max(-Slack, 0f));
+                    Player.Speed += pullBack / Engine.DeltaTime;
+                    Player.NaiveMove(pullBack);
                 }
 
             } else {
@@ -770,13 +770,13 @@ namespace Celeste.Mod.Zallerix {
         }
 
         public char GetTile(Platform platform, Vector2 position) {
-            if (platform is SolidTiles platfomSolid) {
+            if (platform is SolidTiles solidTiles) {
                 // Tile grids use 8-pixel cells. Points outside the grid give '\0', which has no
                 // entry in tileToColor.
-                int x = (int)(position.X - platfomSolid.X) / 8;
-                int y = (int)(position.Y - platfomSolid.Y) / 8;
-                if (x >= 0 && y >= 0 && x < platfomSolid.Grid.CellsX && y < platfomSolid.Grid.CellsY)
-                    return platfomSolid.tileTypes[x, y];
+                int x = (int)(position.X - solidTiles.X) / 8;
+                int y = (int)(position.Y - solidTiles.Y) / 8;
+                if (x >= 0 && y >= 0 && x < solidTiles.Grid.CellsX && y < solidTiles.Grid.CellsY)
+                    return solidTiles.tileTypes[x, y];
                 return '\0';
             }
             if (platform is FloatySpaceBlock floaty) return floaty.tileType;
@@ -858,12 +858,12 @@ namespace Celeste.Mod.Zallerix {
                 Draw.Line(lastPoint, point, (i % 6 == 2) ? ropeLight : ropeDark);
                 lastPoint = point;
             }
-            bool IAmTheHook = State == Hook.StFixed;
+            bool isFixed = State == Hook.StFixed;
             // When fixed, the barbs point diagonally back from the attach direction. In flight
             // they point backward and down.
-            Vector2 crossDirA = IAmTheHook ? new Vector2(Direction.Y - Direction.X, Direction.X - Direction.Y) : new Vector2(-Direction.X, 0);
-            Vector2 crossDirB = IAmTheHook ? new Vector2(-Direction.Y - Direction.X, -Direction.X - Direction.Y) : Vector2.UnitY;
-            Vector2 position = Position + (IAmTheHook ? Direction : Vector2.Zero);
+            Vector2 crossDirA = isFixed ? new Vector2(Direction.Y - Direction.X, Direction.X - Direction.Y) : new Vector2(-Direction.X, 0);
+            Vector2 crossDirB = isFixed ? new Vector2(-Direction.Y - Direction.X, -Direction.X - Direction.Y) : Vector2.UnitY;
+            Vector2 position = Position + (isFixed ? Direction : Vector2.Zero);
             Draw.Point(position, hookDark);
             Draw.Point(position + Direction, hookLight);
             Draw.Point(position + Direction + crossDirA, hookLight);
