@@ -849,8 +849,7 @@ namespace Celeste.Mod.Zallerix {
             // The rope sags midway by slack plus 3 pixels, and never bends upward. The black
             // outline is drawn offset one pixel right and down.
             SimpleCurve outline = new SimpleCurve(this.Position, End, (this.Position + End) / 2 + Vector2.UnitY * Math.Max(Slack + 3, 0));
-            SimpleCurve shifted = AddCurve(outline, Vector2.UnitX);
-            AddCurve(shifted, Vector2.UnitY).Render(Color.Black, (int)(Length / 2));
+            AddCurve(outline, Vector2.One).Render(Color.Black, (int)(Length / 2));
             Vector2 lastPoint = this.Position;
             // Rope segments are 2 px long. Every third one is light, at i = 2, 8, 14 and so on.
             for (int i = 2; i <= Length; i += 2) {
